@@ -82,7 +82,10 @@ public class LauncherTests : IDisposable
             {
                 Directory.Delete(path, true);
             }
-            File.Delete(path);
+            else
+            {
+                File.Delete(path);
+            }
         }
 
         Run(0, "-SelfTest", Cleanup(legacyDir), "--wait-pid=" + EndedProcessId());
