@@ -7,8 +7,8 @@ using System.Management.Automation.Runspaces;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Windows.Forms;
 using System.Threading;
+using System.Windows.Forms;
 
 internal static class Program
 {
@@ -53,8 +53,7 @@ internal static class Program
 
     private static string ReadEmbeddedScript(string resourceName)
     {
-        var assembly = Assembly.GetExecutingAssembly();
-        using (var stream = assembly.GetManifestResourceStream(resourceName))
+        using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
         {
             if (stream == null)
             {
@@ -132,8 +131,7 @@ internal static class Program
 
         try
         {
-            var legacyDirBytes = Convert.FromBase64String(encodedDir);
-            var legacyDir = Encoding.UTF8.GetString(legacyDirBytes);
+            var legacyDir = Encoding.UTF8.GetString(Convert.FromBase64String(encodedDir));
             var normalizedLegacyDir = Path.GetFullPath(legacyDir)
                 .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             var normalizedAppDir = Path.GetFullPath(appDir)
