@@ -156,9 +156,9 @@ namespace System.Management.Automation
 
         private static string Literal(object value)
         {
-            if (value is bool)
+            if (value is bool flag)
             {
-                return (bool)value ? "$true" : "$false";
+                return flag ? "$true" : "$false";
             }
 
             var base64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(Convert.ToString(value)));
